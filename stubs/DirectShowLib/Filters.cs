@@ -387,7 +387,7 @@ namespace DirectShowLib
         public VideoWindow(VideoRenderer renderer_)
         {
             renderer = renderer_;
-            BackColor = Color.Black;
+            BackColor = Color.DarkSlateGray;
             ForeColor = Color.White;
             Visible = false;
         }
