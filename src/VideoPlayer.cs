@@ -1910,13 +1910,13 @@ namespace DsPlayer
                     }
                     else
                     {
-                        // Only whether extProg is empty matters. The program used is always
-                        // ThumCreate.exe next to the executable, and GetPictureDshowNet is used
-                        // when that file is missing.
-                        var imgDumpPath = Path.Combine(Application.StartupPath, "ThumCreate.exe");
+                        // extProg is resolved against the executable's folder, so a bare name means
+                        // the program next to the executable. GetPictureDshowNet is used when that
+                        // file is missing.
+                        var imgDumpPath = Path.Combine(Application.StartupPath, extProg);
                         if (File.Exists(imgDumpPath))
                         {
-                            image = ImgDump.GetPicture(imgDumpPath, false, target.FilePath, PlayPosition, 0, 0);
+                            image = ImgDump.GetPicture(imgDumpPath, target.Reversed, target.FilePath, PlayPosition, 0, 0);
                         }
                         else
                         {
@@ -1971,10 +1971,10 @@ namespace DsPlayer
                     }
                     else
                     {
-                        var imgDumpPath = Path.Combine(Application.StartupPath, "ThumCreate.exe");
+                        var imgDumpPath = Path.Combine(Application.StartupPath, extProg);
                         if (File.Exists(imgDumpPath))
                         {
-                            image = ImgDump.GetPicture(imgDumpPath, false, target.FilePath, PlayPosition, 0, 0);
+                            image = ImgDump.GetPicture(imgDumpPath, target.Reversed, target.FilePath, PlayPosition, 0, 0);
                         }
                         else
                         {
@@ -2754,9 +2754,8 @@ namespace DsPlayer
 
                                 switch (repeat)
                                 {
-                                    // ALL hides the video windows but leaves the graph loaded at
-                                    // the end, so PlayState stays PLAYING or PAUSED rather than
-                                    // STOPPED.
+                                    // ALL hides the video windows and stops at the end of the
+                                    // list, as ONE does.
                                     case (REPEATMODE.ALL):
                                         SendMessage((int)this.Handle, (int)WM.WM_MEDIASTOP, currentIndex, LPARAM_LIST_LAST);
                                         foreach (var render in renders)
@@ -2766,6 +2765,7 @@ namespace DsPlayer
                                                 render.VideoWindow.put_Visible(OABool.False);
                                             }
                                         }
+                                        Stop();
                                         break;
                                     case (REPEATMODE.ALL_REPEAT):
                                         SendMessage((int)this.Handle, (int)WM.WM_MEDIASTOP, currentIndex, LPARAM_LIST_LAST);
@@ -4752,7 +4752,7 @@ namespace DsPlayer
                     {
                         image = Image.FromStream(stream);
 
-                        // Flips horizontally when asked. Both DSNP callers pass false.
+                        // Flips horizontally when asked. DSNP passes the render's Reversed, like its frame.
                         if (reversed_)
                         {
 #pragma warning disable CA1416

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -132,6 +134,26 @@ namespace DsPlayer
             var dsnp = Field(Player, "dsnPlayer");
             return Field(dsnp, field_);
         }
+
+        /// <summary>
+        /// DSNP のレンダラー（0 前方パネル、1 後方パネル）
+        /// </summary>
+        public List<VideoPlayer.Render> Renders => (List<VideoPlayer.Render>)Engine("renders");
+
+        /// <summary>
+        /// VideoPlayer のパネル（0 前方、1 後方）
+        /// </summary>
+        public List<Panel> Panels => (List<Panel>)Field(Player, "panels");
+
+        /// <summary>
+        /// レンダラーの音声レンダラーに設定された音量（1/100 dB）
+        /// </summary>
+        public int AudioVolume(int index_) => (int)Field(Renders[index_].BasicAudio, "volume");
+
+        /// <summary>
+        /// パネルに置かれたビデオウィンドウ
+        /// </summary>
+        public Control VideoWindow(int index_) => Panels[index_].Controls.Cast<Control>().Single(c => c.Visible);
 
         public static object Field(object target_, string name_)
         {
