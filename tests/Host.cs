@@ -132,7 +132,7 @@ namespace DsPlayer
         public object Engine(string field_)
         {
             var dsnp = Field(Player, "dsnPlayer");
-            return Field(dsnp, field_);
+            return (field_ == "dsnPlayer" || dsnp == null) ? dsnp : Field(dsnp, field_);
         }
 
         /// <summary>
