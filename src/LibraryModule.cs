@@ -18,13 +18,8 @@ namespace DsPlayer
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
         private static extern IntPtr GetProcAddress(IntPtr module_, string procName_);
         #endregion
-        #region 変数・プロパティ
+        #region 変数
         private IntPtr handle;
-
-        /// <summary>
-        /// モジュールハンドル
-        /// </summary>
-        public IntPtr Handle { get { return handle; } }
         #endregion
         #region メソッド
         private LibraryModule(IntPtr handle_)

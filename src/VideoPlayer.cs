@@ -2000,8 +2000,8 @@ namespace DsPlayer
 
                     //左右反転している場合は切り出し位置も反転させる
                     System.Drawing.Rectangle rect;
-                    // The frame from BasicVideo is already flipped, so the crop is mirrored as on
-                    // screen.
+                    // The frame, from BasicVideo or the converter, is already flipped, so the crop
+                    // is mirrored as on screen.
                     if (target.Reversed)
                     {
                         rect = new System.Drawing.Rectangle(image.Width - left - w, top, w, h);
@@ -4752,7 +4752,8 @@ namespace DsPlayer
                     {
                         image = Image.FromStream(stream);
 
-                        // Flips horizontally when asked. DSNP passes the render's Reversed, like its frame.
+                        // Flips horizontally when asked. DSNP passes the render's Reversed, so the
+                        // picture matches the renderer's flipped frame.
                         if (reversed_)
                         {
 #pragma warning disable CA1416
