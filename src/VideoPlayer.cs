@@ -2074,7 +2074,10 @@ namespace DsPlayer
                         stream.Write(header, 0, header.Length);
                         stream.Write(dib, 0, dib.Length);
                         stream.Seek(0, SeekOrigin.Begin);
-                        return Image.FromStream(stream);
+                        using (var loaded = Image.FromStream(stream))
+                        {
+                            return new Bitmap(loaded);
+                        }
                     }
                 }
                 catch (Exception e)
@@ -3296,6 +3299,12 @@ namespace DsPlayer
                 {
                     Close();
                 }
+
+                protected override void Dispose(bool disposing)
+                {
+                    if (disposing) Application.RemoveMessageFilter(this);
+                    base.Dispose(disposing);
+                }
             }
         }
         /// <summary>
@@ -3708,13 +3717,19 @@ namespace DsPlayer
 
                 Log.Write("QTLP :  [QuartzTypeLib] player constructor 完了");
             }
-            ~QTLP()
+            protected override void Dispose(bool disposing)
             {
                 btimerStop = true;
                 timer.Stop();
                 timer.Dispose();
                 this.FreeResource();
                 playList.Clear();
+
+                base.Dispose(disposing);
+            }
+            ~QTLP()
+            {
+                Dispose(false);
             }
             #endregion
             #region イベント
@@ -4698,6 +4713,12 @@ namespace DsPlayer
                 {
                     Close();
                 }
+
+                protected override void Dispose(bool disposing)
+                {
+                    if (disposing) Application.RemoveMessageFilter(this);
+                    base.Dispose(disposing);
+                }
             }
         }
         /// <summary>
@@ -4735,7 +4756,8 @@ namespace DsPlayer
 
                     // Arguments in order: source, destination, position in seconds, width, height.
                     // The callers pass 0 for width and height.
-                    p.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\" {2} {3} {4}", srcPath, dstPath, position_, width_, height_);
+                    p.StartInfo.Arguments = string.Format(CultureInfo.InvariantCulture,
+                        "\"{0}\" \"{1}\" {2} {3} {4}", srcPath, dstPath, position_, width_, height_);
 
                     VideoPlayer.Log.Write("argument: {0}", p.StartInfo.Arguments);
 
@@ -4749,18 +4771,20 @@ namespace DsPlayer
                     //出力された画像の読み込み
                     Image image;
                     using (var stream = File.OpenRead(dstPath))
+                    using (var loaded = Image.FromStream(stream))
                     {
-                        image = Image.FromStream(stream);
-
                         // Flips horizontally when asked. DSNP passes the render's Reversed, so the
                         // picture matches the renderer's flipped frame.
                         if (reversed_)
                         {
 #pragma warning disable CA1416
-                            image.RotateFlip(RotateFlipType.RotateNoneFlipX);
+                            loaded.RotateFlip(RotateFlipType.RotateNoneFlipX);
                         }
 #pragma warning restore CA1416
 
+                        // GDI+ reads the stream for as long as the image lives, so a copy that does
+                        // not depend on it is returned.
+                        image = new Bitmap(loaded);
                     }
                     return image;
                 }

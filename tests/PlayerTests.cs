@@ -147,7 +147,7 @@ namespace DsPlayer
         #endregion
         #region 20. QTLP
         [Fact]
-        public void WithoutDirectShowLibTheQuartzEngineKeepsItsPlaylistAndReportsThatPlayFails()
+        public void WithoutDirectShowLibTheQuartzEngineKeepsItsPlaylistReportsThatPlayFailsAndStopsOnFree()
         {
             var dll = Path.Combine(Application.StartupPath, "DirectShowLib-2005.dll");
             // 退避する前にアセンブリを読み込んでおく
@@ -167,6 +167,10 @@ namespace DsPlayer
                     host.Player.Play();
                     Assert.Equal(1, errors);
                     Assert.Equal(VideoPlayer.PLAYSTATE.UNLOAD, host.Player.PlayState);
+                    // 解放でタイマーも止まる
+                    var timer = (Timer)Host.Field(Host.Field(host.Player, "qtlPlayer"), "timer");
+                    host.Player.Free();
+                    Assert.False(timer.Enabled);
                 }
             }
             finally
