@@ -1124,7 +1124,7 @@ namespace DsPlayer
             /// panel, so a graph rebuilt during full screen draws there. normalScrnControl keeps
             /// the panel to return to.
             /// </summary>
-            private List<Control> cntrols = null;                // 描画先コントロール
+            private List<Control> controls = null;                // 描画先コントロール
             private Control normalScrnControl = null;                   // 描画先コントロール
 
             private double normalRateX = 0.5;                           // 真ん中の描画位置
@@ -1167,7 +1167,7 @@ namespace DsPlayer
 
             /// <summary>
             /// Index of the panel picked by the last double-click. FullScreen = true uses it as an
-            /// index into cntrols.
+            /// index into controls.
             /// </summary>
             private int fullScrnCnt = 0;
 
@@ -1493,7 +1493,7 @@ namespace DsPlayer
                         // The target is the panel picked by the last double-click (fullScrnCnt).
                         // Zoom and centre are saved here so SetFullScreen(false) can restore them
                         // after FullWindow resets them.
-                        normalScrnControl = cntrols[fullScrnCnt];
+                        normalScrnControl = controls[fullScrnCnt];
                         normalMulti = multi;
                         normalRateX = centerX;
                         normalRateY = centerY;
@@ -1504,7 +1504,7 @@ namespace DsPlayer
                                 fullWnd.Dispose();
                             }
                         }
-                        fullWnd = new FullWindow(this, cntrols[fullScrnCnt], fullScrnCnt);
+                        fullWnd = new FullWindow(this, controls[fullScrnCnt], fullScrnCnt);
                         fullWnd.Visible = false;
                         // Full screen opens on the monitor that contains the chosen panel.
                         Rectangle rect = Screen.FromPoint(normalScrnControl.PointToScreen(normalScrnControl.Location)).Bounds;
@@ -1588,14 +1588,14 @@ namespace DsPlayer
                 this.BringToFront();
                 this.BackColor = System.Drawing.Color.Black;
 
-                cntrols = new List<Control>();
+                controls = new List<Control>();
                 renders = new List<Render>();
                 rendersEnable = new List<bool>();
-                // cntrols, renders, rendersEnable and playList all get one entry per panel and
+                // controls, renders, rendersEnable and playList all get one entry per panel and
                 // share indexes from here on.
                 for (int i = 0; i < controls_.Count; i++)
                 {
-                    cntrols.Add(controls_[i]);
+                    controls.Add(controls_[i]);
                     renders.Add(null);
                     rendersEnable.Add(true);
                 }
@@ -1613,7 +1613,7 @@ namespace DsPlayer
 
                 // Placeholder full-screen window. FullScreen = true disposes it and builds a new
                 // one for the panel actually chosen.
-                fullWnd = new FullWindow(this, cntrols[0], 0);
+                fullWnd = new FullWindow(this, controls[0], 0);
 
                 this.Dock = System.Windows.Forms.DockStyle.None;
                 this.Anchor = System.Windows.Forms.AnchorStyles.None;
@@ -1695,7 +1695,7 @@ namespace DsPlayer
             {
                 for (int i=0;i< renders.Count;i++)
                 {
-                    SetDrawTarget(cntrols[i],i);
+                    SetDrawTarget(controls[i],i);
                 }
             }
             /// <summary>
@@ -1708,7 +1708,7 @@ namespace DsPlayer
                 {
                     // The control is stored even when no render exists yet, so the next Play draws
                     // into it.
-                    cntrols[index_] = ctrl_;
+                    controls[index_] = ctrl_;
 
                     if (renders[index_] == null) return;
                     // The owner comes first, then the child style, then the message drain. The
@@ -1804,7 +1804,7 @@ namespace DsPlayer
                             renders[index_].BasicVideo.SetSourcePosition(0, 0, imgSize.Width, imgSize.Height);
                         }
 
-                        Size clientSize = (cntrols[index_] as Control).Size;
+                        Size clientSize = (controls[index_] as Control).Size;
 
                         //垂直もしくは水平でピッタリくるように倍率を合わせる
                         double rateX = (double)clientSize.Width / (double)imgSize.Width;
@@ -1882,14 +1882,14 @@ namespace DsPlayer
 
         public System.Drawing.Image GetPictureAsIs(string extProg = "")
             {
-                var availabeRenders = renders.Where(d => d != null && d.BasicVideo != null).ToList();
+                var availableRenders = renders.Where(d => d != null && d.BasicVideo != null).ToList();
 
                 Render target;
 
-                switch (availabeRenders.Count)
+                switch (availableRenders.Count)
                 {
                     case 1:
-                        target = availabeRenders[0];
+                        target = availableRenders[0];
                         break;
                     case 2:
                         // With two renders, the capture comes from the main camera for
@@ -1945,14 +1945,14 @@ namespace DsPlayer
             /// <returns></returns>
             public System.Drawing.Image GetPicture(string extProg = "")
             {
-                var availabeRenders = renders.Where(d => d != null && d.BasicVideo != null).ToList();
+                var availableRenders = renders.Where(d => d != null && d.BasicVideo != null).ToList();
 
                 Render target;
 
-                switch (availabeRenders.Count)
+                switch (availableRenders.Count)
                 {
                     case 1:
-                        target = availabeRenders[0];
+                        target = availableRenders[0];
                         break;
                     case 2:
                         target = (playerScreen == PLAYERSCREEN.FRONT || playerScreen == PLAYERSCREEN.FRONT_REAR) ? renders[0] : renders[1];
@@ -2457,9 +2457,9 @@ namespace DsPlayer
                         // Panels are hit-tested against the cursor, because the double-click
                         // arrives through the message drain rather than from the panel itself.
                         List<int> list = new List<int>();
-                        for (int i = 0; i < cntrols.Count; i++)
+                        for (int i = 0; i < controls.Count; i++)
                         {
-                            Control c = cntrols[i];
+                            Control c = controls[i];
                             if (c.Visible)
                             {
                                 if (c.ClientRectangle.Contains(c.PointToClient(Cursor.Position)))
@@ -2482,11 +2482,11 @@ namespace DsPlayer
                                 // front of the Windows Forms z-order. 65535 only has to be larger
                                 // than any index.
                                 int lastPos = 65535;
-                                var parent = cntrols[0].Parent;
-                                for (int i = 0; i < cntrols.Count; i++)
+                                var parent = controls[0].Parent;
+                                for (int i = 0; i < controls.Count; i++)
                                 {
                                     //重なり順で最前面のコントロールを選ぶ
-                                    int zindex = parent.Controls.GetChildIndex(cntrols[i]);
+                                    int zindex = parent.Controls.GetChildIndex(controls[i]);
                                     VideoPlayer.Log.Write("control[{0}]  z-index : {1}", i, zindex);
                                     if (zindex < lastPos)
                                     {
@@ -2649,7 +2649,7 @@ namespace DsPlayer
                 }
                 PLAYSTATE state = PlayState;
                 // The panel is shown again only if media is loaded.
-                cntrols[index_].Visible = (state == PLAYSTATE.PAUSED || state == PLAYSTATE.PLAYING);
+                controls[index_].Visible = (state == PLAYSTATE.PAUSED || state == PLAYSTATE.PLAYING);
             }
             /// <summary>
             /// 音量をdBで指定する
@@ -2679,24 +2679,24 @@ namespace DsPlayer
                 // Only renders that built an IBasicAudio count. With two, only the main camera is
                 // audible and the other is held at -10000 (the -100 dB floor, in hundredths of a
                 // dB).
-                var avalableRender = renders.Where(d => d != null && d.HasAudio).ToList();
-                switch (avalableRender.Count)
+                var availableRenders = renders.Where(d => d != null && d.HasAudio).ToList();
+                switch (availableRenders.Count)
                 {
                     case 1:
                         // IBasicAudio takes hundredths of a decibel, so -6.02 dB becomes -602.
-                        avalableRender[0].BasicAudio.put_Volume((int)(db * 100.0));
+                        availableRenders[0].BasicAudio.put_Volume((int)(db * 100.0));
                         break;
                     case 2:
                         //0:フロントメイン 1:リアメイン
                         if (playerScreen == PLAYERSCREEN.FRONT_REAR)
                         {
-                            avalableRender[1].BasicAudio.put_Volume(-10000);
-                            avalableRender[0].BasicAudio.put_Volume((int)(db * 100.0));
+                            availableRenders[1].BasicAudio.put_Volume(-10000);
+                            availableRenders[0].BasicAudio.put_Volume((int)(db * 100.0));
                         }
                         else
                         {
-                            avalableRender[0].BasicAudio.put_Volume(-10000);
-                            avalableRender[1].BasicAudio.put_Volume((int)(db * 100.0));
+                            availableRenders[0].BasicAudio.put_Volume(-10000);
+                            availableRenders[1].BasicAudio.put_Volume((int)(db * 100.0));
                         }
                         break;
                 }
@@ -2706,7 +2706,7 @@ namespace DsPlayer
             /// <summary>
             /// タイマーイベントハンドラ、状態変化確認、再生終了確認
             /// </summary>
-            private void Timer_Tick(object sende, EventArgs e)
+            private void Timer_Tick(object sender, EventArgs e)
             {
                 // The timer is stopped while the handler runs, because Play or Next called from
                 // here can take seconds. The finally block restarts it unless btimerStop was set
@@ -3038,7 +3038,7 @@ namespace DsPlayer
 
                     // All panels stay hidden while the graph is cued. The finally block shows only
                     // those whose render loaded.
-                    foreach (var control in cntrols)
+                    foreach (var control in controls)
                     {
                         control.Visible = false;
                     }
@@ -3172,13 +3172,13 @@ namespace DsPlayer
                     Rate = speed;
                     btimerStop = false;
                     timer.Start();
-                    // renders and cntrols share indexes, so a panel is shown only when its render
+                    // renders and controls share indexes, so a panel is shown only when its render
                     // exists.
-                    for(int i=0;i< cntrols.Count; i++)
+                    for(int i=0;i< controls.Count; i++)
                     {
                         if(!(renders[i]==null))
                         {
-                            cntrols[i].Visible = true;
+                            controls[i].Visible = true;
                         }
                     }
                 }
@@ -3456,7 +3456,7 @@ namespace DsPlayer
             private PLAYSTATE nowState = PLAYSTATE.UNLOAD;
             private bool btimerStop = false;
 
-            private REPEATMODE repleat;
+            private REPEATMODE repeat;
 
             private double centerX = 0.5;
             private double centerY = 0.5;
@@ -3563,12 +3563,12 @@ namespace DsPlayer
             {
                 get
                 {
-                    return GetVolumePercenTage();
+                    return GetVolumePercentage();
                 }
 
                 set
                 {
-                    SetVolumePercenTage(value);
+                    SetVolumePercentage(value);
                 }
             }
             /// <summary>
@@ -3679,8 +3679,8 @@ namespace DsPlayer
             /// </summary>
             public REPEATMODE Repeat
             {
-                get { return repleat; }
-                set { repleat = value; }
+                get { return repeat; }
+                set { repeat = value; }
             }
             #endregion
             #endregion
@@ -4293,7 +4293,7 @@ namespace DsPlayer
             /// 音量を%で指定する
             /// </summary>
             /// <param name="percent"></param>
-            private void SetVolumePercenTage(double percent)
+            private void SetVolumePercentage(double percent)
             {
                 if (percent < 0 || percent > 100) return;
 
@@ -4334,7 +4334,7 @@ namespace DsPlayer
             /// <summary>
             /// 音量を%で取得する
             /// </summary>
-            private double GetVolumePercenTage()
+            private double GetVolumePercentage()
             {
                 double db = this.audioVolume;
 
@@ -4384,7 +4384,7 @@ namespace DsPlayer
                                 SendMessage((int)this.Handle, (int)WM.WM_MEDIASTOP, 9999, LPARAM_LIST_LAST);
                                 Log.Write("Timer_Tick :  QTLP send MediaStop message (last file)");
 
-                                switch (repleat)
+                                switch (repeat)
                                 {
                                     case REPEATMODE.ALL_REPEAT:
                                         Play(0);
@@ -4404,7 +4404,7 @@ namespace DsPlayer
                                 SendMessage((int)this.Handle, (int)WM.WM_MEDIASTOP, 9999, LPARAM_FILE_LAST);
                                 Log.Write("Timer_Tick :  QTLP send MediaStop message (next file)");
 
-                                switch (repleat)
+                                switch (repeat)
                                 {
                                     case (REPEATMODE.ALL):
                                     case (REPEATMODE.ALL_REPEAT):
@@ -4874,10 +4874,10 @@ namespace DsPlayer
             private double frameRate = -1;
             private readonly string filterPath = @".\";
 
-            public Render(IFilterGraph graph_, TARGET index_, string filterPath_ = "", int vRenderFront_ = 0, int vRenderRear_ = 0)
+            public Render(IFilterGraph graph_, TARGET target_, string filterPath_ = "", int vRenderFront_ = 0, int vRenderRear_ = 0)
             {
                 graph = graph_;
-                target = index_;
+                target = target_;
                 build = (graph as IGraphBuilder);
                 // Each camera has its own two-digit renderer code.
                 vRenderer = (target == TARGET.FRONT) ? vRenderFront_ : vRenderRear_;
