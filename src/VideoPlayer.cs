@@ -438,8 +438,7 @@ namespace DsPlayer
 
             this.playerPanel = control;
 
-            dllExist = File.Exists(Path.Combine(Application.StartupPath, dllname))
-                ? true : false;
+            dllExist = File.Exists(Path.Combine(Application.StartupPath, dllname));
 
             // Both panels are always created. QTLP uses only panels[0], but SetDrawPosition
             // indexes both.
@@ -1219,7 +1218,7 @@ namespace DsPlayer
                         if (mediaPosition != null)
                         {
                             //異常値指定時エラー停止を回避する
-                            double setPos = Math.Max(0, Math.Min((double)this.MediaLength - SEEK_MARGIN, value));
+                            double setPos = Math.Max(0, Math.Min(this.MediaLength - SEEK_MARGIN, value));
 
                             //再生開始位置を指定
                             mediaPosition.put_CurrentPosition(setPos);
@@ -1304,14 +1303,10 @@ namespace DsPlayer
                     switch (PlayState)
                     {
                         case PLAYSTATE.PAUSED:
-                            var pos1 = this.PlayPosition;
-                            var idx1 = this.CurrentIndex;
-                            this.Play(idx1, pos1, true);
+                            this.Play(this.CurrentIndex, this.PlayPosition, true);
                             break;
                         case PLAYSTATE.PLAYING:
-                            var pos2 = this.PlayPosition;
-                            var idx2 = this.CurrentIndex;
-                            this.Play(idx2, pos2);
+                            this.Play(this.CurrentIndex, this.PlayPosition);
                             break;
                     }
                 }
@@ -1804,7 +1799,7 @@ namespace DsPlayer
                             renders[index_].BasicVideo.SetSourcePosition(0, 0, imgSize.Width, imgSize.Height);
                         }
 
-                        Size clientSize = (controls[index_] as Control).Size;
+                        Size clientSize = controls[index_].Size;
 
                         //垂直もしくは水平でピッタリくるように倍率を合わせる
                         double rateX = (double)clientSize.Width / (double)imgSize.Width;
@@ -2250,7 +2245,6 @@ namespace DsPlayer
                 // is unknown, and the step is refused.
                 if (target.LavVideoEnabled == true)
                 {
-                    var pos = PlayPosition;
                     if (target.FrameTime > 0f)
                     {
                         double frametime = target.FrameTime;
@@ -2314,7 +2308,6 @@ namespace DsPlayer
 
                 if (target.LavVideoEnabled == true)
                 {
-                    var pos = PlayPosition;
                     if (target.FrameTime > 0f)
                     {
                         double frametime = target.FrameTime;
@@ -2607,7 +2600,7 @@ namespace DsPlayer
                     TimeCounter measure = new TimeCounter();
                     measure.Start();
 
-                    double interval = (double)timeOut * 0.001;
+                    double interval = timeOut * 0.001;
 
                     while (measure.ElapsedSec() < interval)
                     {
@@ -3504,7 +3497,7 @@ namespace DsPlayer
                     if (mediaPosition != null)
                     {
                         //異常値指定時エラー停止を回避する
-                        double setPos = Math.Max(0, Math.Min((double)this.MediaLength - SEEK_MARGIN, value));
+                        double setPos = Math.Max(0, Math.Min(this.MediaLength - SEEK_MARGIN, value));
 
                         //再生開始位置を指定
                         mediaPosition.CurrentPosition = setPos;
@@ -3533,7 +3526,7 @@ namespace DsPlayer
                         {
                             try
                             {
-                                mediaPosition.Rate = (double)speed;
+                                mediaPosition.Rate = speed;
                             }
                             catch (Exception e)
                             {
@@ -3783,7 +3776,7 @@ namespace DsPlayer
                     //描画ターゲットオーナーを主ウィンドウに変更
                     videoWindow.Owner = (int)ctrl.Handle;
                     //描画ビデオウィンドウ子ウィンドウ化
-                    videoWindow.WindowStyle = (int)(WS_CHILD);
+                    videoWindow.WindowStyle = WS_CHILD;
                     // マウスメッセージを受け取るために
                     videoWindow.MessageDrain = (int)(this.Handle);
                     videoWindow.SetWindowForeground(0);
@@ -4073,9 +4066,8 @@ namespace DsPlayer
                 {
                     Pause();
                 }
-                var pos = PlayPosition;
                 // AvgTimePerFrame is in seconds, so this seeks one average frame ahead.
-                PlayPosition = pos + basicVideo.AvgTimePerFrame * 1;
+                PlayPosition += basicVideo.AvgTimePerFrame;
                 return true;
             }
             /// <summary>
@@ -4097,8 +4089,7 @@ namespace DsPlayer
                 {
                     Pause();
                 }
-                var pos = PlayPosition;
-                PlayPosition = pos - basicVideo.AvgTimePerFrame * 1;
+                PlayPosition -= basicVideo.AvgTimePerFrame;
                 return true;
             }
             #endregion
@@ -4258,7 +4249,7 @@ namespace DsPlayer
                 TimeCounter measure = new TimeCounter();
                 measure.Start();
 
-                double interval = (double)timeOut * 0.001;
+                double interval = timeOut * 0.001;
 
                 while (measure.ElapsedSec() < interval)
                 {
@@ -4478,7 +4469,7 @@ namespace DsPlayer
                 }
                 catch
                 {
-                    return (double)0;
+                    return 0;
                 }
             }
             /// <summary>
@@ -5069,7 +5060,6 @@ namespace DsPlayer
                 // fallback runs otherwise.
                 int hr;
                 bool bFail = false;
-                string aRendererName = A_RENDERER;
                 #region LAV Video mode
                 {
                     using (MediaInfo.MediaInfo info = new MediaInfo.MediaInfo())
@@ -5227,8 +5217,8 @@ namespace DsPlayer
                                 try
                                 {
                                     aRender = (IBaseFilter)new DSoundRender(); //CLR method
-                                    hr = graph.AddFilter(aRender, aRendererName);
-                                    VideoPlayer.Log.Write("Play :  [{0}] グラフ登録 : {1:X8}", aRendererName, hr);
+                                    hr = graph.AddFilter(aRender, A_RENDERER);
+                                    VideoPlayer.Log.Write("Play :  [{0}] グラフ登録 : {1:X8}", A_RENDERER, hr);
 
                                     VideoPlayer.Log.Write("Play :  オーディオレンダラー 生成完了");
                                 }
