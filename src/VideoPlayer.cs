@@ -1168,7 +1168,7 @@ namespace DsPlayer
             /// Index of the panel picked by the last double-click. FullScreen = true uses it as an
             /// index into controls.
             /// </summary>
-            private int fullScrnCnt = 0;
+            private int fullScrnIndex = 0;
 
             [DllImport("user32.dll", EntryPoint = "SendMessageA")]
             private static extern int SendMessage(int hwnd, int msg, int wParam, int lParam);
@@ -1339,15 +1339,15 @@ namespace DsPlayer
                 }
                 // The graph is rebuilt with the new enable set at the same position, and a paused
                 // player stays paused.
-                var sec_ = PlayPosition;
-                var index_ = CurrentIndex;
+                var sec = PlayPosition;
+                var index = CurrentIndex;
                 if (state == PLAYSTATE.PAUSED)
                 {
-                    Play(index_, sec_, true);
+                    Play(index, sec, true);
                 }
                 else
                 {
-                    Play(index_, sec_);
+                    Play(index, sec);
                 }
 
                 // Both events fire after the rebuild, because the visible camera set has changed.
@@ -1485,10 +1485,10 @@ namespace DsPlayer
                     if (fullScreen)
                     {
 
-                        // The target is the panel picked by the last double-click (fullScrnCnt).
+                        // The target is the panel picked by the last double-click (fullScrnIndex).
                         // Zoom and centre are saved here so SetFullScreen(false) can restore them
                         // after FullWindow resets them.
-                        normalScrnControl = controls[fullScrnCnt];
+                        normalScrnControl = controls[fullScrnIndex];
                         normalMulti = multi;
                         normalRateX = centerX;
                         normalRateY = centerY;
@@ -1499,7 +1499,7 @@ namespace DsPlayer
                                 fullWnd.Dispose();
                             }
                         }
-                        fullWnd = new FullWindow(this, controls[fullScrnCnt], fullScrnCnt);
+                        fullWnd = new FullWindow(this, controls[fullScrnIndex], fullScrnIndex);
                         fullWnd.Visible = false;
                         // Full screen opens on the monitor that contains the chosen panel.
                         Rectangle rect = Screen.FromPoint(normalScrnControl.PointToScreen(normalScrnControl.Location)).Bounds;
@@ -2464,10 +2464,10 @@ namespace DsPlayer
                         switch (list.Count)
                         {
                             case 0:
-                                fullScrnCnt = -1;
+                                fullScrnIndex = -1;
                                 break;
                             case 1:
-                                fullScrnCnt = list[0];
+                                fullScrnIndex = list[0];
                                 break;
                             default:
                                 // When panels overlap (the inset over the main panel), the one
@@ -2484,13 +2484,13 @@ namespace DsPlayer
                                     if (zindex < lastPos)
                                     {
                                         lastPos = zindex;
-                                        fullScrnCnt = i;
+                                        fullScrnIndex = i;
                                         VideoPlayer.Log.Write("fullscreencnt = {0}", i);
                                     }
                                 }
                                 break;
                         }
-                        // fullScrnCnt is updated before subscribers run, so a handler that sets
+                        // fullScrnIndex is updated before subscribers run, so a handler that sets
                         // FullScreen = true gets the panel that was clicked.
                         DoubleClicked?.Invoke(this, new EventArgs());
                         return;
@@ -3678,7 +3678,7 @@ namespace DsPlayer
             #endregion
             #endregion
             #region コンストラクタ・デストラクタ
-            public QTLP(Control cnt_)
+            public QTLP(Control control_)
             {
                 InitializeComponent();
                 this.FormBorderStyle = FormBorderStyle.None;
@@ -3686,7 +3686,7 @@ namespace DsPlayer
 
                 this.BringToFront();
                 this.BackColor = System.Drawing.Color.Black;
-                cnt_.Controls.Add(this);
+                control_.Controls.Add(this);
                 playList = new List<string>();
 
                 this.timer.Interval = TIMER_INTERVAL;
@@ -3696,7 +3696,7 @@ namespace DsPlayer
 
                 fullWnd = new FullWindow(this);
 
-                control = cnt_;
+                control = control_;
 
                 this.Dock = System.Windows.Forms.DockStyle.None;
                 this.Anchor = System.Windows.Forms.AnchorStyles.None;

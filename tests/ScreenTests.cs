@@ -181,7 +181,7 @@ namespace DsPlayer
                 var center = inset.PointToScreen(new Point(inset.Width / 2, inset.Height / 2));
                 Xdotool(string.Format("mousemove {0} {1} click --repeat 2 --delay 80 1", center.X, center.Y));
                 Assert.True(Host.WaitFor(() => clicks == 1, 2000));
-                Assert.Equal(1, Host.Field(host.Engine("dsnPlayer"), "fullScrnCnt"));
+                Assert.Equal(1, Host.Field(host.Engine("dsnPlayer"), "fullScrnIndex"));
 
                 // 全画面はモーダル。タイマーでウィンドウの移動を確かめてからキーを送る
                 Form full = null;
